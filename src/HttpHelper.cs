@@ -1,0 +1,12 @@
+namespace BVDeviceMonitor.Droid
+{
+	public class HttpHelper
+	{
+		public static string strApiUrl = "http://server.example:15001/";
+		public HttpHelper()
+		{
+
+		}
+
+	}
+}
