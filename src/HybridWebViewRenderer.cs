@@ -5,6 +5,8 @@ using System;
 using Xamarin.Forms;
 using Xamarin.Forms.Platform.Android;
 
+[assembly: ExportRenderer(typeof(BVDeviceMonitor.HybridWebView), typeof(BVDeviceMonitor.Droid.HybridWebViewRenderer))]
+
 namespace BVDeviceMonitor.Droid
 {
     public class HybridWebViewRenderer : WebViewRenderer
