@@ -48,7 +48,7 @@ namespace BVDeviceMonitor.Droid
             try
             {
                 // 获取地址和文件名
-                string address = "http://server.example:15003/download/app/洁净室专家系统/com.example.devicemonitor.apk";
+                string address = this.url;
                 string fileName = Path.GetFileName(address);
 
                 var request = new Android.App.DownloadManager.Request(Android.Net.Uri.Parse(address));
@@ -63,10 +63,10 @@ namespace BVDeviceMonitor.Droid
                 {
 
                     filePath = System.Environment.GetFolderPath(System.Environment.SpecialFolder.Personal) + "/Download/";
-                }
-                if (!Directory.Exists(filePath))
-                {
-                    Directory.CreateDirectory(filePath);
+                    if (!Directory.Exists(filePath))
+                    {
+                        Directory.CreateDirectory(filePath);
+                    }
                 }
 
                 request.SetDestinationInExternalFilesDir(context, filePath, fileName);
@@ -92,7 +92,7 @@ namespace BVDeviceMonitor.Droid
             }
             catch (Exception e)
             {
-                Android.Widget.Toast.MakeText(context, e.Message, Android.Widget.ToastLength.Long);
+                Android.Widget.Toast.MakeText(context, e.Message, Android.Widget.ToastLength.Long).Show();
             }
         }
         /// <summary>
@@ -141,7 +141,7 @@ namespace BVDeviceMonitor.Droid
                     fs.Write(buffter, 0, readCount);//在指定位置，取指定大小的文件到内部数组中  
                     downLoadFileSize += readCount;
                     CurrentLength = downLoadFileSize;
-                    Percent = (decimal)downLoadFileSize / (decimal)updateTotalSize;
+                    Percent = updateTotalSize > 0 ? (decimal)downLoadFileSize / (decimal)updateTotalSize : 0;
                     this.progress = (int)(Percent * (decimal)100);
                     PublishProgress(progress);
                 }
@@ -177,8 +177,7 @@ namespace BVDeviceMonitor.Droid
             {
                 try
                 {
-                    DownloadUpdateFile();
-                    bRet = true;
+                    bRet = DownLoadFile();
                 }
                 catch (Exception ex)
                 {

@@ -35,6 +35,7 @@ namespace BVDeviceMonitor.Droid
                             {
                                 //请检查是否获取SD卡写入权限
                                 Android.Widget.Toast.MakeText(context, "下载失败", Android.Widget.ToastLength.Short).Show();
+                                cursor.Close();
                                 context.UnregisterReceiver(this);
                                 return;
                             }
@@ -63,9 +64,9 @@ namespace BVDeviceMonitor.Droid
 
                         }
                     }
-                    catch (System.Exception)
+                    catch (System.Exception e)
                     {
-
+                        Android.Widget.Toast.MakeText(context, e.Message, Android.Widget.ToastLength.Long).Show();
                     }
                     context.UnregisterReceiver(this);
                 }

@@ -25,7 +25,7 @@ namespace BVDeviceMonitor.Droid
             if (e.OldElement != null)
             {
                 Control.RemoveJavascriptInterface("JS2CS");
-                ((HybridWebView)Element).Cleanup();
+                ((HybridWebView)e.OldElement).Cleanup();
             }
 
             if (e.NewElement != null)
@@ -142,6 +142,7 @@ namespace BVDeviceMonitor.Droid
         public void ClearCache()
         {
             //清除指定文件夹中的文件
+            if (this.activity.ExternalCacheDir != null)
             foreach (var d in this.activity.ExternalCacheDir.ListFiles())
             {
                 if (d.IsDirectory)
@@ -184,6 +185,7 @@ namespace BVDeviceMonitor.Droid
                 {
                     DeleteDir(subDir.FullName);
                 }
+                dir.Delete();
             }
         }
         /// <summary>

@@ -44,7 +44,7 @@ namespace BVDeviceMonitor.Droid
         private bool GetPersimmions()
         {
             bool exec = false;
-            if ((int)Build.VERSION.SdkInt > 23)
+            if ((int)Build.VERSION.SdkInt >= 23)
             {
                 if (Android.Support.V4.Content.ContextCompat.CheckSelfPermission(this,
                     Android.Manifest.Permission.WriteExternalStorage)

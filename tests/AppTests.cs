@@ -105,6 +105,10 @@ public class AppTests
         Phone.Sdk = 23;
         try
         {
+            Launch(false);
+            See("[toast] 权限获取失败,文件无法下载.");
+
+            Phone.Sdk = 22;
             Launch(null);
             See(UpdateDialog);
             Assert.DoesNotContain(Phone.Screen, l => l.StartsWith("[permission]"));
@@ -138,6 +142,13 @@ public class AppTests
         See("[dialog] 软件更新: 更新包下载完成,请自行安装,点击确定后当前程序将自动退出。 [确定]");
         string apk = Path.Combine(Phone.Activity.GetExternalFilesDir("Download").AbsolutePath, "com.example.devicemonitor.apk");
         Assert.Equal("apk bytes", File.ReadAllText(apk));
+
+        // DownLoadTask downloads the url that it is given, into the same folder, and makes no folder of its own
+        File.Delete(apk);
+        new DownLoadTask("app", HttpHelper.strApiUrl + Apk, Phone.Activity).DownloadUpdateFile();
+        Assert.True(Phone.RunUntil(() => Phone.Screen.Count(l => l.StartsWith("[dialog] 软件更新: 更新包下载完成")) == 2));
+        Assert.Equal("apk bytes", File.ReadAllText(apk));
+        Assert.False(Directory.Exists("Download"));
     }
 
     [Fact]
@@ -149,6 +160,9 @@ public class AppTests
         Phone.Click("更新");
         See("[toast] 下载失败");
         Assert.Null(Phone.Dialog);
+
+        new DownLoadTask("app", "ftp://127.0.0.1/app.apk", Phone.Activity).DownloadUpdateFile();
+        See("[toast] Can only download HTTP/HTTPS URIs: ftp://127.0.0.1/app.apk");
     }
 
     [Fact]
