@@ -19,6 +19,7 @@ public class AppTests
 {
     const string Apk = "download/app/com.example.devicemonitor.apk";
     const string UpdateDialog = "[dialog] 软件更新: 检测到新版本,是否更新? [更新] [取消]";
+    const string CompletionDialog = "[dialog] 软件更新: 更新包下载完成,请自行安装,点击确定后当前程序将自动退出。 [确定]";
 
     /// <summary>The update server: answers the paths it holds, 404 for the rest; HttpHelper.strApiUrl points at it.</summary>
     sealed class UpdateServer : IDisposable
@@ -139,14 +140,14 @@ public class AppTests
         See(UpdateDialog);
         Assert.True(Phone.Click("更新"));
         See("[toast] 更新安装包已在后台运行");
-        See("[dialog] 软件更新: 更新包下载完成,请自行安装,点击确定后当前程序将自动退出。 [确定]");
+        See(CompletionDialog);
         string apk = Path.Combine(Phone.Activity.GetExternalFilesDir("Download").AbsolutePath, "com.example.devicemonitor.apk");
         Assert.Equal("apk bytes", File.ReadAllText(apk));
 
         // DownLoadTask downloads the url that it is given, into the same folder, and makes no folder of its own
         File.Delete(apk);
         new DownLoadTask("app", HttpHelper.strApiUrl + Apk, Phone.Activity).DownloadUpdateFile();
-        Assert.True(Phone.RunUntil(() => Phone.Screen.Count(l => l.StartsWith("[dialog] 软件更新: 更新包下载完成")) == 2));
+        Assert.True(Phone.RunUntil(() => Phone.Screen.Count(l => l == CompletionDialog) == 2));
         Assert.Equal("apk bytes", File.ReadAllText(apk));
         Assert.False(Directory.Exists("Download"));
     }
