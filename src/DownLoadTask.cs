@@ -132,13 +132,13 @@ namespace BVDeviceMonitor.Droid
             int downLoadFileSize = 0;
             Stream stream = conn.InputStream;//获取一个输入流  
             int length = 1024;//每次读取1024个字节  
-            byte[] buffter = new byte[length];//用来存储每次读取到的字节  
+            byte[] buffer = new byte[length];//用来存储每次读取到的字节  
             using (FileStream fs = new FileStream(mSavePath, FileMode.Create))
             {
                 int readCount = 0;//记录每次读取到的字节  
-                while (!IsCancelled && (readCount = stream.Read(buffter, 0, length)) != 0)
+                while (!IsCancelled && (readCount = stream.Read(buffer, 0, length)) != 0)
                 {
-                    fs.Write(buffter, 0, readCount);//在指定位置，取指定大小的文件到内部数组中  
+                    fs.Write(buffer, 0, readCount);//在指定位置，取指定大小的文件到内部数组中  
                     downLoadFileSize += readCount;
                     CurrentLength = downLoadFileSize;
                     Percent = updateTotalSize > 0 ? (decimal)downLoadFileSize / (decimal)updateTotalSize : 0;

@@ -28,7 +28,7 @@ namespace BVDeviceMonitor.Droid
             global::Xamarin.Forms.Forms.Init(this, savedInstanceState);
             CrossCurrentActivity.Current.Init(this, savedInstanceState);
             LoadApplication(new App());
-            if (!GetPersimmions())
+            if (!GetPermissions())
             {
                 //如果已经获得读写权限，则强制升级
                 //强制升级
@@ -41,7 +41,7 @@ namespace BVDeviceMonitor.Droid
         /// 获得权限
         /// </summary>
         /// <returns></returns>
-        private bool GetPersimmions()
+        private bool GetPermissions()
         {
             bool exec = false;
             if ((int)Build.VERSION.SdkInt >= 23)
