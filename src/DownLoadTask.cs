@@ -141,8 +141,8 @@ namespace BVDeviceMonitor.Droid
                     fs.Write(buffer, 0, readCount);//在指定位置，取指定大小的文件到内部数组中  
                     downLoadFileSize += readCount;
                     CurrentLength = downLoadFileSize;
-                    Percent = updateTotalSize > 0 ? (decimal)downLoadFileSize / (decimal)updateTotalSize : 0;
-                    this.progress = (int)(Percent * (decimal)100);
+                    Percent = updateTotalSize > 0 ? (decimal)downLoadFileSize / updateTotalSize : 0;
+                    this.progress = (int)(Percent * 100);
                     PublishProgress(progress);
                 }
             }

@@ -61,7 +61,7 @@ namespace BVDeviceMonitor.Droid
         {
             if (requestCode == 1)
             {
-                if (grantResults.Length > 0 && (int)grantResults[0] == 0)
+                if (grantResults.Length > 0 && grantResults[0] == Permission.Granted)
                 {
                     //强制升级
                     AutoUpdate update = new AutoUpdate(this);
