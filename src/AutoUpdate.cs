@@ -25,11 +25,7 @@ namespace BVDeviceMonitor.Droid
         }
         public string GetVersionName()
         {
-            Context ctx = _context;
-            PackageManager pm = ctx.PackageManager;
-            PackageInfo pi = pm.GetPackageInfo(ctx.PackageName, 0);
-            string versionName = pi.VersionName;
-            return versionName;
+            return _context.PackageManager.GetPackageInfo(_context.PackageName, 0).VersionName;
         }
 
         public void CheckVersion()

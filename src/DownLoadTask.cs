@@ -123,8 +123,6 @@ namespace BVDeviceMonitor.Droid
             ReadAndDeleteApk(path);
             this.mSavePath = string.Format("{0}/{1}.apk", path, fileName);
 
-            bool isSuccess = false;
-
             Java.Net.HttpURLConnection conn = (Java.Net.HttpURLConnection)url.OpenConnection();//创建连接  
             conn.Connect();//连接到请求的服务  
             updateTotalSize = conn.ContentLength;//获取文件的字节大小  
@@ -147,10 +145,9 @@ namespace BVDeviceMonitor.Droid
                 }
             }
 
-            isSuccess = true;
             stream.Close();//关闭连接  
 
-            return isSuccess;
+            return true;
 
         }
 

@@ -48,8 +48,7 @@ namespace BVDeviceMonitor.Droid
                                 updateAlert.SetNegativeButton("确定", (a, b) =>
                                 {
                                     //清缓存
-                                    JSBridge js = new JSBridge();
-                                    js.ClearCache();
+                                    new JSBridge().ClearCache();
                                     System.Environment.Exit(0);
                                 }
                                 );

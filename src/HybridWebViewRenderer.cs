@@ -112,8 +112,7 @@ namespace BVDeviceMonitor.Droid
         /// </summary>
         public void Landscape()
         {
-            var orientation = Android.Content.PM.ScreenOrientation.Landscape;
-            activity.RequestedOrientation = orientation;
+            activity.RequestedOrientation = Android.Content.PM.ScreenOrientation.Landscape;
 
         }
         /// <summary>
@@ -121,8 +120,7 @@ namespace BVDeviceMonitor.Droid
         /// </summary>
         public void Portrait()
         {
-            var orientation = Android.Content.PM.ScreenOrientation.Portrait;
-            activity.RequestedOrientation = orientation;
+            activity.RequestedOrientation = Android.Content.PM.ScreenOrientation.Portrait;
 
         }
 
@@ -212,14 +210,12 @@ namespace BVDeviceMonitor.Droid
         [JavascriptInterface, Export]
         public void Landscape()
         {
-            var orientation = Android.Content.PM.ScreenOrientation.Landscape;
-            context.RequestedOrientation = orientation;
+            context.RequestedOrientation = Android.Content.PM.ScreenOrientation.Landscape;
         }
         [JavascriptInterface, Export]
         public void Portrait()
         {
-            var orientation = Android.Content.PM.ScreenOrientation.Portrait;
-            context.RequestedOrientation = orientation;
+            context.RequestedOrientation = Android.Content.PM.ScreenOrientation.Portrait;
         }
     }
 }
