@@ -35,9 +35,6 @@ namespace BVDeviceMonitor.Droid
                             {
                                 //请检查是否获取SD卡写入权限
                                 Android.Widget.Toast.MakeText(context, "下载失败", Android.Widget.ToastLength.Short).Show();
-                                cursor.Close();
-                                context.UnregisterReceiver(this);
-                                return;
                             }
                             else
                             {
