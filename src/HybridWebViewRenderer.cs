@@ -140,8 +140,9 @@ namespace BVDeviceMonitor.Droid
         public void ClearCache()
         {
             //清除指定文件夹中的文件
-            if (this.activity.ExternalCacheDir != null)
-            foreach (var d in this.activity.ExternalCacheDir.ListFiles())
+            Java.IO.File externalCacheDir = this.activity.ExternalCacheDir;
+            if (externalCacheDir != null)
+            foreach (var d in externalCacheDir.ListFiles())
             {
                 if (d.IsDirectory)
                 {
